@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Squirrel;
 using System.Diagnostics;
 using System.IO;
-using CommonData.Welvefen;
+using CommonData.Goldminer;
 using NLog;
 using CefSharp.WinForms.Welvefen.Minimal;
 

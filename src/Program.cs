@@ -166,10 +166,10 @@ namespace CefSharp.WinForms.Welvefen
             string currPath = AppDomain.CurrentDomain.BaseDirectory;
             log.Info("get client version current path:{0}",currPath);
 
-            // BaseDirectory ends with a backslash, so the last split element is empty and Length-2
+            // BaseDirectory ends with a separator, so the last split element is empty and Length-2
             // is the folder name. For example "C:\x\app-1.2.3\" gives "app-1.2.3", and the text
             // after the first dash gives "1.2.3". With no dash the version stays null.
-            string[] cPaths = currPath.Split('\\');
+            string[] cPaths = currPath.Split(Path.DirectorySeparatorChar);
             string ver = cPaths[cPaths.Length-2];
             int index = ver.IndexOf("-");
             if (index != -1)
@@ -309,7 +309,7 @@ namespace CefSharp.WinForms.Welvefen
             // last attempt can end a little past 60 s.
             while (stopWatch.ElapsedMilliseconds <= CHECK_TIME)
             {
-                code = HttpGet(ADDR_CHECK);
+                code = HttpGet(Url);
                 if (code == Convert.ToInt32(HttpStatusCode.OK))
                 {
                     break;
