@@ -21,6 +21,7 @@ namespace CefSharp.WinForms.Welvefen.Minimal
 
             urlTextBox.AutoSize = false;
             urlTextBox.Width = 600;
+            // Set after the width: Mono lays out the box's text only when its font changes.
             urlTextBox.Font = Font;
             urlTextBox.KeyDown += (sender, e) =>
             {
@@ -37,7 +38,6 @@ namespace CefSharp.WinForms.Welvefen.Minimal
             browser.FocusHandler = new FocusHandler(browser, urlTextBox);
             browser.MenuHandler = new MenuHandler();
             browser.AddressChanged += (sender, e) => urlTextBox.Text = e.Address;
-            urlTextBox.Text = url;
 
             Controls.Add(browser);
             Controls.Add(toolStrip);

@@ -43,18 +43,18 @@ namespace CefSharp
 
     public static class Cef
     {
-        public static bool IsInitialized { get; private set; }
+        private static bool initialized = false;
 
         /// <summary>
         /// As with Chromium, it can be initialised once per process: a second call gives false.
         /// </summary>
         public static bool Initialize(CefSettings settings)
         {
-            if (IsInitialized)
+            if (initialized)
             {
                 return false;
             }
-            IsInitialized = true;
+            initialized = true;
             return true;
         }
     }
