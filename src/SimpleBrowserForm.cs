@@ -38,9 +38,20 @@ namespace CefSharp.WinForms.Welvefen.Minimal
             browser.FocusHandler = new FocusHandler(browser, urlTextBox);
             browser.MenuHandler = new MenuHandler();
             browser.AddressChanged += (sender, e) => urlTextBox.Text = e.Address;
+            urlTextBox.Text = url;
 
             Controls.Add(browser);
             Controls.Add(toolStrip);
+        }
+
+        /// <summary>
+        /// The splash screen closes as the window is made: under Mono, a window made while the
+        /// splash thread still reads X events can hang.
+        /// </summary>
+        protected override void CreateHandle()
+        {
+            SplashScreen.Goldminer.SplashScreen.CloseForm();
+            base.CreateHandle();
         }
 
         protected override void OnShown(EventArgs e)
@@ -50,7 +61,6 @@ namespace CefSharp.WinForms.Welvefen.Minimal
             {
                 Text += " " + version;
             }
-            SplashScreen.Goldminer.SplashScreen.CloseForm();
 
             string upgradeAddr = UserConfig.Instance().upgradeAddr;
             if (upgradeAddr.Length > 0)

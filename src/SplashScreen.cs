@@ -12,6 +12,7 @@ namespace SplashScreen.Goldminer
     public class SplashScreen : Form
     {
         private static SplashScreen m_form = null;
+        private static Thread m_thread = null;
         private readonly Label m_status = new Label();
         private readonly ProgressBar m_progress = new ProgressBar();
 
@@ -41,15 +42,15 @@ namespace SplashScreen.Goldminer
             // splash thread ends when the splash closes and awaits would never resume.
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             ManualResetEvent shown = new ManualResetEvent(false);
-            Thread thread = new Thread(() =>
+            m_thread = new Thread(() =>
             {
                 m_form = new SplashScreen();
                 m_form.Shown += (sender, e) => shown.Set();
                 Application.Run(m_form);
             });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            m_thread.IsBackground = true;
+            m_thread.SetApartmentState(ApartmentState.STA);
+            m_thread.Start();
             shown.WaitOne();
         }
 
@@ -64,12 +65,14 @@ namespace SplashScreen.Goldminer
         }
 
         /// <summary>
-        /// A second call does nothing.
+        /// Returns once the splash thread has ended. A second call does nothing.
         /// </summary>
         public static void CloseForm()
         {
             Call(frm => frm.Close());
             m_form = null;
+            m_thread?.Join();
+            m_thread = null;
         }
 
         private static void Call(Action<SplashScreen> action)
