@@ -38,6 +38,7 @@ namespace CefSharp.WinForms.Welvefen.Minimal
             browser.FocusHandler = new FocusHandler(browser, urlTextBox);
             browser.MenuHandler = new MenuHandler();
             browser.AddressChanged += (sender, e) => urlTextBox.Text = e.Address;
+            // Set before the box is made: under Mono, text first set while it is made does not show.
             urlTextBox.Text = url;
 
             Controls.Add(browser);

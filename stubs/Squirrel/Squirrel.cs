@@ -77,12 +77,14 @@ namespace Squirrel
         private readonly string source;
         private readonly string root;
         private readonly string packages;
+        private readonly string recorded;
 
         public UpdateManager(string urlOrPath, string packageId)
         {
             source = urlOrPath.TrimEnd('/', '\\') + "/";
             root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), packageId);
             packages = Path.Combine(root, "packages");
+            recorded = Path.Combine(packages, "RELEASES");
         }
 
         /// <summary>
@@ -92,7 +94,6 @@ namespace Squirrel
         {
             return Task.Run(() =>
             {
-                string recorded = Path.Combine(packages, "RELEASES");
                 Version current = ReleaseEntry.ParseReleaseFile(File.Exists(recorded) ? File.ReadAllText(recorded) : string.Empty)
                     .Select(x => x.Version).DefaultIfEmpty(new Version(0, 0)).Max();
                 List<ReleaseEntry> feed = ReleaseEntry.ParseReleaseFile(Encoding.UTF8.GetString(Fetch("RELEASES")));
@@ -111,7 +112,7 @@ namespace Squirrel
                 foreach (ReleaseEntry entry in releases)
                 {
                     byte[] data = Fetch(entry.Filename);
-                    string sha1 = BitConverter.ToString(System.Security.Cryptography.SHA1.Create().ComputeHash(data)).Replace("-", "");
+                    string sha1 = BitConverter.ToString(SHA1.Create().ComputeHash(data)).Replace("-", "");
                     if (!string.Equals(sha1, entry.SHA1, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException(entry.Filename + ": SHA1 " + sha1 + " differs from " + entry.SHA1);
@@ -145,7 +146,7 @@ namespace Squirrel
                         file.ExtractToFile(path, true);
                     }
                 }
-                File.AppendAllLines(Path.Combine(packages, "RELEASES"), updateInfo.ReleasesToApply.Select(x => x.ToString()));
+                File.AppendAllLines(recorded, updateInfo.ReleasesToApply.Select(x => x.ToString()));
             });
         }
 
