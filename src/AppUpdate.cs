@@ -48,15 +48,13 @@ namespace CefSharp.WinForms.Welvefen
                     await _update_mgr.DownloadReleases(releases);
                     await _update_mgr.ApplyReleases(updateInfo);
                     await _update_mgr.UpdateApp(); //自我更新 
+                    _main_frm.execUpdateTipScript();
+                    _log.Info("The application has been updated");
                 }
                 catch (Exception ex)
                 {
                     _log.Error("update error: {0}", ex.Message);
                 }
-                // This runs after the catch, so the page is told whenever releases were found,
-                // even if the download or apply threw.
-                _main_frm.execUpdateTipScript();
-                _log.Info("The application has been updated");
             }
             else
             {
@@ -125,6 +123,7 @@ namespace CefSharp.WinForms.Welvefen
             try
             {
                 proc = Process.Start(startInfo);
+                proc.Dispose();
             }
             catch(Exception ex)
             {

@@ -350,6 +350,7 @@ namespace CefSharp.WinForms.Welvefen
             }
             catch(Exception e)
             {
+                (e as WebException)?.Response?.Close();
                 log.Warn("交易服务请求异常:" + e.Message);
             }
             return code;

@@ -110,7 +110,6 @@ namespace Welvefen.Tests
                 writer.Write("new");
             }
             string sha1 = BitConverter.ToString(SHA1.Create().ComputeHash(File.ReadAllBytes(package))).Replace("-", "");
-            File.WriteAllText(Path.Combine(feed, "RELEASES"), sha1 + " Welvefen-1.3.0-full.nupkg 100\n");
 
             using (HttpListener page = ServePage())
             using (SimpleBrowserForm form = new SimpleBrowserForm(page.Prefixes.Single()))
@@ -119,6 +118,14 @@ namespace Welvefen.Tests
                 ChromiumWebBrowser browser = form.Controls.OfType<ChromiumWebBrowser>().Single();
                 PumpUntil(() => browser.Text.Contains("the page"));
 
+                File.WriteAllText(Path.Combine(feed, "RELEASES"), new string('0', 40) + " Welvefen-1.3.0-full.nupkg 100\n");
+                FieldInfo manager = typeof(AppUpdate).GetField("_update_mgr", BindingFlags.NonPublic | BindingFlags.Static);
+                AppUpdate.AppUpdateEntry(form, feed);
+                PumpUntil(() => null == manager.GetValue(null));
+                Application.DoEvents();
+                Assert.DoesNotContain("updateTip()", browser.Text);
+
+                File.WriteAllText(Path.Combine(feed, "RELEASES"), sha1 + " Welvefen-1.3.0-full.nupkg 100\n");
                 AppUpdate.AppUpdateEntry(form, feed);
                 PumpUntil(() => browser.Text.Contains("updateTip()"));
             }
