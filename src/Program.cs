@@ -144,7 +144,7 @@ namespace CefSharp.WinForms.Welvefen
 
             SimpleBrowserForm browserForm = new SimpleBrowserForm(ADDR_START);
             //获取当前版本
-            String version = GetClientVerison();
+            String version = GetClientVersion();
             browserForm.version = version;
             log.Info("current version:{0}", browserForm.version);
             // Blocks until the browser form closes; the mutex and the update manager are released
@@ -161,7 +161,7 @@ namespace CefSharp.WinForms.Welvefen
         /// 获取当前客户端版本
         /// </summary>
         /// <returns></returns>
-        private static String GetClientVerison() {
+        private static String GetClientVersion() {
             String version = null;
             string currPath = AppDomain.CurrentDomain.BaseDirectory;
             log.Info("get client version current path:{0}",currPath);
