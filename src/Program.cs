@@ -392,8 +392,8 @@ namespace CefSharp.WinForms.Welvefen
             }
 
             ProcessWnd pw = new ProcessWnd();
-            bool iRet = pw.ActiveWnd(process.Id);
-            if (false == iRet)
+            bool activated = pw.ActiveWnd(process.Id);
+            if (false == activated)
             {
                 process.Kill();
             }
