@@ -102,7 +102,7 @@ namespace CefSharp.WinForms.Welvefen
             _log.Info("update addr:{0}", upgradeAddr);
             // This is not awaited, so this method returns at once and any exception stays on the
             // task.
-            Task tk = UpdateApp();
+            _ = UpdateApp();
         }
 
         private static void ExecUpdateCmd(string cmd)

@@ -50,10 +50,9 @@ namespace CefSharp.WinForms.Welvefen
             // 升级相关代码自动注册升级事件
             if (userconf.upgradeAddr.Length > 0)
             {
-                Action<Version> onVersionUpdate = AppUpdate.OnAppUpdate;
                 SquirrelAwareApp.HandleEvents(
                     AppUpdate.OnInitialInstall,
-                    onVersionUpdate
+                    AppUpdate.OnAppUpdate
                 );
             }
             else
@@ -144,8 +143,7 @@ namespace CefSharp.WinForms.Welvefen
 
             SimpleBrowserForm browserForm = new SimpleBrowserForm(ADDR_START);
             //获取当前版本
-            String version = GetClientVersion();
-            browserForm.version = version;
+            browserForm.version = GetClientVersion();
             log.Info("current version:{0}", browserForm.version);
             // Blocks until the browser form closes; the mutex and the update manager are released
             // only after that.
